@@ -104,7 +104,7 @@ public static async Task<Stream> Connect(Config c,string role,CancellationToken 
 // Only wss is accepted, so the hello with its token always travels over TLS.
 if(!Uri.TryCreate(c.RelayUrl,UriKind.Absolute,out var uri)||uri.Scheme!="wss")throw new ArgumentException("RelayUrl must use wss:// with a valid HTTPS certificate");
 var ws=new ClientWebSocket();ws.Options.KeepAliveInterval=TimeSpan.FromSeconds(20);
-var stream=new WebSocketStream(ws);
+var stream=WebSocketStream.Create(ws,WebSocketMessageType.Binary,true);
 try{
 using var handshake=CancellationTokenSource.CreateLinkedTokenSource(ct);handshake.CancelAfter(c.TimeoutMs);
 await ws.ConnectAsync(uri,handshake.Token);
@@ -133,7 +133,7 @@ if(!await slots.WaitAsync(0,http.RequestAborted)){http.Response.StatusCode=503;r
 try{
 using var lifetime=CancellationTokenSource.CreateLinkedTokenSource(ct,http.RequestAborted);
 using var socket=await http.WebSockets.AcceptWebSocketAsync();
-var stream=new WebSocketStream(socket);
+var stream=WebSocketStream.Create(socket,WebSocketMessageType.Binary,true);
 try{
 using var deadline=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
 deadline.CancelAfter(c.TimeoutMs);
