@@ -145,6 +145,6 @@ await Relay.PairConnection(stream,h,lifetime.Token);
 });
 await app.StartAsync(ct);
 Console.WriteLine($"RemoteDLL WebSocket relay ready on {c.Bind}:{c.Port}; publish only behind HTTPS");
-try{await Task.Delay(Timeout.Infinite,ct);}finally{await app.StopAsync(CancellationToken.None);}
+try{await app.WaitForShutdownAsync(ct);}finally{await app.StopAsync(CancellationToken.None);}
 }
 }
