@@ -147,7 +147,7 @@ static class Program
     }
 
     [SuppressMessage("Interoperability","CA1416:Validate platform compatibility",Justification="Reached only from Broker after the explicit Windows operating-system guard.")]
-    static async Task Bridge(Stream pipe,Config c)
+    internal static async Task Bridge(Stream pipe,Config c)
     {
         using var tcp=new TcpClient();
         {using var connectionDeadline=Deadline(c);Stream transport;
