@@ -104,7 +104,9 @@ static class Program
         {
             while(!stopping.IsCancellationRequested)
             {
-                using var deadline=Deadline(c);var request=await Wire.Read<Request>(stream,deadline.Token);
+                // The wait for the next request uses only the stop token, as the broker's header wait
+                // does, so an idle session keeps its handles; the deadline bounds the reply.
+                var request=await Wire.Read<Request>(stream,stopping.Token);using var deadline=Deadline(c);
                 // The token is compared with Wire.Secret, and ids must strictly increase per
                 // connection, so a recorded request replayed on the same session is rejected and
                 // the connection dropped.

@@ -22,9 +22,12 @@ public class BridgeTests(HostFixture fixture):IClassFixture<HostFixture>
     public async Task BridgeForwardsPipeCallsToHostAndEndsOnBadMagic()
     {
         var listener=new TcpListener(IPAddress.Loopback,0);listener.Start();using var proxy=new TcpClient();
-        await proxy.ConnectAsync(IPAddress.Loopback,((IPEndPoint)listener.LocalEndpoint).Port);using var broker=await listener.AcceptTcpClientAsync();listener.Stop();
-        var bridge=Program.Bridge(broker.GetStream(),Deployment.Load(Path.Combine(fixture.Dir,"broker.json")));var pipe=proxy.GetStream();
+        await proxy.ConnectAsync(IPAddress.Loopback,((IPEndPoint)listener.LocalEndpoint).Port);var broker=await listener.AcceptTcpClientAsync();listener.Stop();
+        // As Broker does with its pipe, the socket closes when Bridge ends, so a dropped session fails the next call.
+        var bridge=Task.Run(async()=>{using(broker)await Program.Bridge(broker.GetStream(),Deployment.Load(Path.Combine(fixture.Dir,"broker.json")));});var pipe=proxy.GetStream();
         var (handle,_)=await Call(pipe,1,0,0);Assert.True(handle>0);
+        // An idle pipe client keeps its session and handle past the host's TimeoutMs.
+        await Task.Delay(3000);
         Assert.Equal(11,(await Call(pipe,3,handle,11,"hello world"u8.ToArray())).Result);
         Assert.Equal(11,(await Call(pipe,5,handle,0)).Result);
         Assert.Equal((5,"hello"),await Call(pipe,4,handle,5));

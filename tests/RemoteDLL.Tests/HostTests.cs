@@ -9,7 +9,8 @@ namespace RemoteDLL.Tests;
 public sealed class HostFixture:IAsyncLifetime
 {
     public string Dir="";Process? host;
-    public async Task InitializeAsync(){Dir=await Deployment.Init("demo");host=Deployment.Start("host",Path.Combine(Dir,"host.json"));}
+    // A short TimeoutMs lets a test pause past the host's deadline.
+    public async Task InitializeAsync(){Dir=await Deployment.Init("demo");host=Deployment.Start("host",Deployment.Edit(Path.Combine(Dir,"host.json"),"host.json",j=>j["TimeoutMs"]=2000));}
     public Task DisposeAsync(){host?.Kill(true);host?.Dispose();return Task.CompletedTask;}
 }
 
