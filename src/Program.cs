@@ -106,10 +106,10 @@ static class Program
                 // The wait for the next request uses only the stop token, as the broker's header wait
                 // does, so an idle session keeps its handles; the deadline bounds the reply.
                 var request=await Wire.Read<Request>(stream,stopping.Token);using var deadline=Deadline(c);
-                // The token is compared with Wire.Secret, and ids must strictly increase per
+                // The token is compared with Wire.SecretEquals, and ids must strictly increase per
                 // connection, so a recorded request replayed on the same session is rejected and
                 // the connection dropped.
-                if(!Wire.Secret(request.Token??"",c.Token)||request.Version!=1||request.Id<=lastId)throw new InvalidDataException("Authentication/version/sequence rejected");
+                if(!Wire.SecretEquals(request.Token??"",c.Token)||request.Version!=1||request.Id<=lastId)throw new InvalidDataException("Authentication/version/sequence rejected");
                 lastId=request.Id;Response response=await adapter.Call(request,handles);await Wire.Write(stream,response,deadline.Token);
             }
         }finally{await adapter.Cleanup(handles);}

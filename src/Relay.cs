@@ -45,9 +45,9 @@ using var timeout=CancellationTokenSource.CreateLinkedTokenSource(ct);timeout.Ca
 var tls=await Wire.Server(tcp.GetStream(),cert,timeout.Token);
 await using(tls){
 var h=await Wire.Read<RelayHello>(tls,timeout.Token);
-// The token is compared through Wire.Secret, and rooms must be 1 to 100 characters, before the
+// The token is compared through Wire.SecretEquals, and rooms must be 1 to 100 characters, before the
 // stream joins any room.
-if(h.Version!=1||h.Room.Length<1||h.Room.Length>100||!Wire.Secret(h.Token??"",c.RelayToken))throw new IOException("Relay authentication failed");
+if(h.Version!=1||h.Room.Length<1||h.Room.Length>100||!Wire.SecretEquals(h.Token??"",c.RelayToken))throw new IOException("Relay authentication failed");
 await PairConnection(tls,h,ct);}
 }catch(Exception e){Console.Error.WriteLine("Relay connection ended: "+e.GetType().Name);}finally{slots.Release();}}});}
 }finally{listener.Stop();}
@@ -132,7 +132,7 @@ try{
 using var deadline=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
 deadline.CancelAfter(c.TimeoutMs);
 var h=await Wire.Read<RelayHello>(stream,deadline.Token);
-if(h.Version!=1||h.Room is null||h.Room.Length<1||h.Room.Length>100||!Wire.Secret(h.Token??"",c.RelayToken))throw new IOException("Relay authentication rejected");
+if(h.Version!=1||h.Room is null||h.Room.Length<1||h.Room.Length>100||!Wire.SecretEquals(h.Token??"",c.RelayToken))throw new IOException("Relay authentication rejected");
 await Relay.PairConnection(stream,h,lifetime.Token);
 }finally{await stream.DisposeAsync();}
 }catch(Exception e){Console.Error.WriteLine("Web relay session ended: "+e.GetType().Name);}finally{slots.Release();}

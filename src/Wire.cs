@@ -46,5 +46,5 @@ internal static class Wire
         return JsonSerializer.Deserialize<T>(body)??throw new InvalidDataException("Empty frame");
     }
 
-    public static bool Secret(string given,string expected)=>CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(given),Encoding.UTF8.GetBytes(expected));
+    public static bool SecretEquals(string given,string expected)=>CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(given),Encoding.UTF8.GetBytes(expected));
 }
